@@ -284,7 +284,8 @@ Códigos de salida: 0 OK, 1 parámetros, 2 archivo no encontrado, 3 impresión."
     /// <summary>Prints the loaded lines with monospace font, optional header and FF page breaks.</summary>
     internal class Impresor
     {
-        private readonly List<string> lineas;
+        private readonly List<string> lineasDadas;
+        private List<string> lineas;
         private readonly string nombreArchivo;
         private readonly Config cfg;
         private Font fuente;
@@ -298,12 +299,12 @@ Códigos de salida: 0 OK, 1 parámetros, 2 archivo no encontrado, 3 impresión."
 
         public Impresor(List<string> lineas, string nombreArchivo, Config cfg, string fuenteBase, float tamBase)
         {
-            this.lineas = lineas; this.nombreArchivo = nombreArchivo; this.cfg = cfg;
+            this.lineasDadas = lineas; this.nombreArchivo = nombreArchivo; this.cfg = cfg;
             this.fuenteBase = fuenteBase; this.tamBase = tamBase;
             Documento = new PrintDocument();
             Documento.DocumentName = Path.GetFileName(nombreArchivo);
             Documento.DefaultPageSettings.Margins = new Margins(60, 50, 50, 50);
-            Documento.BeginPrint += delegate(object s, PrintEventArgs e) { idx = 0; pagina = 0; };
+            Documento.BeginPrint += delegate(object s, PrintEventArgs e) { this.lineas = new List<string>(lineasDadas); idx = 0; pagina = 0; };
             Documento.PrintPage += new PrintPageEventHandler(Documento_PrintPage);
         }
 
@@ -408,10 +409,10 @@ Códigos de salida: 0 OK, 1 parámetros, 2 archivo no encontrado, 3 impresión."
                         e.Graphics.DrawString(Recortar(antes), fuente, Brushes.Black, area.Left, y, sf);
                         y += altoLinea; impresas++;
                     }
-                    // The consumed part of a line containing a form feed is overwritten in the
-                    // shared list, so the text after the first FF stays at idx and starts the next
-                    // page; a line with several FFs is split one break per page. This mutates the
-                    // caller's list, so a second print of the same lines sees the trimmed text.
+                    // The consumed part of a line containing a form feed is overwritten in this
+                    // pass's copy of the lines (BeginPrint makes it), so the text after the first
+                    // FF stays at idx and starts the next page; a line with several FFs is split
+                    // one break per page.
                     lineas[idx] = despues;
                     // Only when nothing follows the FF is the line consumed; otherwise the
                     // remainder is printed on the next page as an ordinary line or split again.

@@ -299,7 +299,12 @@ namespace Ascii.VisorTXT
 
         void Decodificar()
         {
-            string texto = codActual.GetString(datos);
+            // The BOM that Lector.Detectar leaves in the array is skipped when the data starts with
+            // the encoding's preamble.
+            byte[] bom = codActual.GetPreamble();
+            int ini = bom.Length;
+            for (int i = 0; i < bom.Length; i++) if (i >= datos.Length || datos[i] != bom[i]) ini = 0;
+            string texto = codActual.GetString(datos, ini, datos.Length - ini);
             // CRLF is folded before lone CR so a Windows line end yields one break, not an empty
             // line between two.
             texto = texto.Replace("\r\n", "\n").Replace('\r', '\n');
