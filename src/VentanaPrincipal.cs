@@ -611,7 +611,9 @@ namespace Ascii.VisorTXT
             if (imp == null) return 2;
             if (!string.IsNullOrEmpty(impresora))
             {
-                imp.Documento.PrinterSettings.PrinterName = impresora;
+                // Under Mono the setter throws for a printer that CUPS does not know; the name is
+                // kept, so IsValid below still reports it.
+                try { imp.Documento.PrinterSettings.PrinterName = impresora; } catch (NullReferenceException) { }
                 if (!imp.Documento.PrinterSettings.IsValid)
                 {
                     MessageBox.Show("Impresora no válida: " + impresora, "VisorTXT", MessageBoxButtons.OK, MessageBoxIcon.Error);
