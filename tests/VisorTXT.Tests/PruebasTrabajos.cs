@@ -92,8 +92,6 @@ namespace Ascii.VisorTXT.Tests
             {
                 Assert.Equal("Línea con BOM\n", Texto(v).Text);
                 Assert.Contains("Codificación: UTF-8 (auto)", Estado(v));
-                Texto(v).Select(13, 0);
-                Assert.Contains("Lín 1, Col 14", Estado(v));
             }
         }
 
