@@ -315,7 +315,7 @@ Códigos de salida: 0 OK, 1 parámetros, 2 archivo no encontrado, 3 impresión."
             // Starts at 1 so an empty list or all-empty lines still give a positive width for the
             // fit test.
             int m = 1;
-            foreach (string l in lineas) if (l.Length > m) m = l.Length;
+            foreach (string l in lineas) m = Math.Max(m, l.Replace("\t", "        ").Length);
             return m;
         }
 

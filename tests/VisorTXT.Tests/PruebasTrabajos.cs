@@ -98,13 +98,15 @@ namespace Ascii.VisorTXT.Tests
         [Fact]
         public void ImprimirDesdeLaVentana()
         {
-            File.WriteAllText("largo.txt", "uno\ndos\fTres\n" + new string('x', 120) + "\n");
+            File.WriteAllText("largo.txt", "uno\ndos\fTres\n" + new string('x', 120) + "\n" + new string('\t', 20) + "x\n");
             using (VentanaPrincipal v = Ventana(null, "largo.txt"))
             {
                 // What Vista previa and Imprimir hand to their dialogs.
                 Impresor imp = (Impresor)typeof(VentanaPrincipal).GetMethod("CrearImpresor", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(v, null);
                 Assert.True(imp.Documento.DefaultPageSettings.Landscape);
                 Assert.Equal(2, Paginas(imp.Documento));
+                // The font fits the longest line with its tabs expanded.
+                Assert.True((int)typeof(Impresor).GetField("colsPorLinea", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(imp) >= 161);
                 // The preview window prints its document again: the same pages.
                 Assert.Equal(2, Paginas(imp.Documento));
             }
