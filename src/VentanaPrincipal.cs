@@ -505,15 +505,16 @@ namespace Ascii.VisorTXT
 
         void IrALinea(int linea)
         {
-            int total = txt.Lines.Length;
+            string[] filas = txt.Lines;
+            int total = filas.Length;
             // An empty box has no lines to go to.
             if (total == 0) return;
             if (linea < 1) linea = 1;
             if (linea > total) linea = total;
-            int idx = txt.GetFirstCharIndexFromLine(linea - 1);
-            // GetFirstCharIndexFromLine returns -1 past the last line; the caret then goes to the
-            // end of the text.
-            if (idx < 0) idx = txt.TextLength;
+            // The index is summed over the file's lines, each followed by one '\n' in the box;
+            // GetFirstCharIndexFromLine would count wrapped rows when word wrap is on.
+            int idx = 0;
+            for (int i = 0; i < linea - 1; i++) idx += filas[i].Length + 1;
             txt.Select(idx, 0);
             txt.ScrollToCaret();
             txt.Focus();

@@ -177,6 +177,10 @@ namespace Ascii.VisorTXT.Tests
                 Assert.Contains("Lín 2, Col 1", Estado(v));
             using (VentanaPrincipal v = Ventana(null, "lineas.txt", "/g:99"))
                 Assert.Contains("Lín 3, Col 1", Estado(v));
+            // With word wrap the number counts the file's lines, not the wrapped rows.
+            File.WriteAllText("lineas.txt", new string('a', 500) + "\nb\nc");
+            using (VentanaPrincipal v = Ventana(null, "lineas.txt", "/g:2", "/w"))
+                Assert.Equal(501, Texto(v).SelectionStart);
         }
 
         [Fact]
