@@ -268,7 +268,7 @@ Códigos de salida: 0 OK, 1 parámetros, 2 archivo no encontrado, 3 impresión."
                 // A lead byte whose continuation would pass n rejects the sample, so a sequence
                 // cut by the 4 MiB window counts as invalid; the break below is then unreachable
                 // for that reason.
-                if (i + extra > n) return false;
+                if (i + extra >= n) return false;
                 for (int k = 1; k <= extra; k++)
                 {
                     if (i + k >= n) break; // sequence partially cut
@@ -361,7 +361,9 @@ Códigos de salida: 0 OK, 1 parámetros, 2 archivo no encontrado, 3 impresión."
             Region[] r = g.MeasureCharacterRanges(muestra, f, new RectangleF(0, 0, 10000, 1000), sf);
             // Averaging ten characters reduces rounding error compared with measuring a single
             // glyph; for a monospaced font every character has this width.
-            return r[0].GetBounds(g).Width / muestra.Length;
+            float ancho = r[0].GetBounds(g).Width / muestra.Length;
+            r[0].Dispose(); sf.Dispose();
+            return ancho;
         }
 
         private void Documento_PrintPage(object sender, PrintPageEventArgs e)
@@ -426,6 +428,7 @@ Códigos de salida: 0 OK, 1 parámetros, 2 archivo no encontrado, 3 impresión."
                 }
                 if (cerrarPagina) break;
             }
+            sf.Dispose();
             e.HasMorePages = idx < lineas.Count;
             // The font is disposed after the last page; the next job rebuilds it because
             // BeginPrint resets pagina to 0.

@@ -255,6 +255,8 @@ namespace Ascii.VisorTXT
 
         public void Abrir(string ruta)
         {
+            // The shown file's path and bytes are put back if this read fails.
+            string rutaAnterior = rutaArchivo; byte[] datosAnteriores = datos;
             try
             {
                 if (!File.Exists(ruta))
@@ -293,6 +295,7 @@ namespace Ascii.VisorTXT
             }
             catch (Exception ex)
             {
+                rutaArchivo = rutaAnterior; datos = datosAnteriores;
                 MessageBox.Show(this, "No fue posible leer el archivo:\n" + ruta + "\n\n" + ex.Message, "VisorTXT", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
@@ -369,9 +372,9 @@ namespace Ascii.VisorTXT
 
         void CambiarCodificacion(string nombre)
         {
-            // With nothing loaded the choice is only stored in op.Codificacion, so the next Abrir
-            // picks it up; Recargar also reuses it because Abrir reads op.Codificacion.
-            if (datos == null) { op.Codificacion = nombre; MarcarCodificacion(); return; }
+            // With nothing loaded the choice is only stored in op.Codificacion and checked in the
+            // menu, so the next Abrir picks it up; Recargar also reuses it because Abrir reads op.Codificacion.
+            if (datos == null) { op.Codificacion = nombre; codActual = Lector.ObtenerCodificacion(nombre, cfg.OemPredeterminado); codForzada = (codActual != null); MarcarCodificacion(); return; }
             op.Codificacion = nombre;
             Encoding e = Lector.ObtenerCodificacion(nombre, cfg.OemPredeterminado);
             codForzada = (e != null);
@@ -420,8 +423,10 @@ namespace Ascii.VisorTXT
                 }
                 if (f == null) f = new Font(FontFamily.GenericMonospace, tam);
             }
+            Font anterior = fuenteActual;
             fuenteActual = f;
             txt.Font = f;
+            if (anterior != null) anterior.Dispose();
             cfg.Fuente = f.Name;
             cfg.TamFuente = tam;
         }
