@@ -497,9 +497,9 @@ namespace Ascii.VisorTXT
                 f.ClientSize = new Size(260, 90);
                 Label etq = new Label() { Text = "Número de línea (1 - " + txt.Lines.Length + "):", Left = 10, Top = 10, Width = 240 };
                 NumericUpDown num = new NumericUpDown() { Left = 10, Top = 32, Width = 120, Minimum = 1, Maximum = Math.Max(1, txt.Lines.Length) };
-                // The suggested line is the caret's line, clamped into the control's 1..max range
-                // so setting Value cannot throw.
-                num.Value = Math.Min(num.Maximum, Math.Max(1, txt.GetLineFromCharIndex(txt.SelectionStart) + 1));
+                // The suggested line is the caret's line in the file (not its wrapped row), clamped
+                // into the control's 1..max range so setting Value cannot throw.
+                num.Value = Math.Min(num.Maximum, Math.Max(1, txt.Text.Substring(0, txt.SelectionStart).Split('\n').Length));
                 Button ok = new Button() { Text = "Ir", Left = 140, Top = 30, Width = 50, DialogResult = DialogResult.OK };
                 Button cancelar = new Button() { Text = "Cancelar", Left = 195, Top = 30, Width = 60, DialogResult = DialogResult.Cancel };
                 f.Controls.AddRange(new Control[] { etq, num, ok, cancelar });
