@@ -373,11 +373,12 @@ namespace Ascii.VisorTXT
         void CambiarCodificacion(string nombre)
         {
             // With nothing loaded the choice is only stored in op.Codificacion and checked in the
-            // menu, so the next Abrir picks it up; Recargar also reuses it because Abrir reads op.Codificacion.
-            if (datos == null) { op.Codificacion = nombre; codActual = Lector.ObtenerCodificacion(nombre, cfg.OemPredeterminado); codForzada = (codActual != null); MarcarCodificacion(); return; }
+            // menu, so the next Abrir picks it up; Recargar also reuses it because Abrir reads
+            // op.Codificacion.
             op.Codificacion = nombre;
             Encoding e = Lector.ObtenerCodificacion(nombre, cfg.OemPredeterminado);
             codForzada = (e != null);
+            if (datos == null) { codActual = e; MarcarCodificacion(); return; }
             codActual = e ?? Lector.Detectar(datos, cfg.OemPredeterminado);
             Decodificar();
         }
