@@ -220,7 +220,7 @@ Códigos de salida: 0 OK, 1 parámetros, 2 archivo no encontrado, 3 impresión."
 
             // analysis window
             int n = Math.Min(datos.Length, 4 * 1024 * 1024);
-            int altos = 0, mayusc = 0, minus = 0;
+            int altos = 0, indiciosOem = 0, indiciosAnsi = 0;
             for (int i = 0; i < n; i++)
             {
                 byte b = datos[i];
@@ -232,10 +232,10 @@ Códigos de salida: 0 OK, 1 parámetros, 2 archivo no encontrado, 3 impresión."
                     // box-drawing and shading characters
                     (b >= 0xB3 && b <= 0xB4) || (b >= 0xBA && b <= 0xBC) || b == 0xC0 ||
                     (b >= 0xC2 && b <= 0xC5) || b == 0xC8 || b == 0xD9 || b == 0xB0 || b == 0xB1 || b == 0xB2 || b == 0xDB)
-                    mayusc++;
+                    indiciosOem++;
                 if (b == 0xE1 || b == 0xE9 || b == 0xED || b == 0xF3 || b == 0xFA || b == 0xF1 || b == 0xFC ||
                     b == 0xD3 || b == 0xDA || b == 0xD1 || b == 0xBA || b == 0xAA)
-                    minus++;
+                    indiciosAnsi++;
             }
             // A file with no byte at or above 0x80 reads the same in every candidate code page, so
             // 1252 is returned without further checks.
@@ -246,8 +246,8 @@ Códigos de salida: 0 OK, 1 parámetros, 2 archivo no encontrado, 3 impresión."
             if (EsUtf8Valido(datos, n)) return new UTF8Encoding(false);
 
             // heuristic step 2: prefer the dominant accent family from counting evidence
-            if (minus > mayusc) return Encoding.GetEncoding(1252);
-            if (mayusc > 0)     return Encoding.GetEncoding(oemPredeterminado);
+            if (indiciosAnsi > indiciosOem) return Encoding.GetEncoding(1252);
+            if (indiciosOem > 0)            return Encoding.GetEncoding(oemPredeterminado);
             return Encoding.GetEncoding(1252);
         }
 
