@@ -365,9 +365,9 @@ namespace Ascii.VisorTXT
 
         void ActualizarTitulo()
         {
-            string sufijo = (op.Titulo != null) ? op.Titulo + " - " : "";
-            if (rutaArchivo != null) sufijo += Path.GetFileName(rutaArchivo) + " - ";
-            Text = sufijo + "Visor ASCII";
+            string prefijo = (op.Titulo != null) ? op.Titulo + " - " : "";
+            if (rutaArchivo != null) prefijo += Path.GetFileName(rutaArchivo) + " - ";
+            Text = prefijo + "Visor ASCII";
         }
 
         void CambiarCodificacion(string nombre)
