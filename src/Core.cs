@@ -325,7 +325,6 @@ Códigos de salida: 0 OK, 1 parámetros, 2 archivo no encontrado, 3 impresión."
             if (cfg.AjustarImpresion)
             {
                 int m = LineaMasLarga();
-                tam = tamBase;
                 // Steps down by 0.5 pt until the longest line fits the printable width, stopping
                 // at 4 pt at the lowest; with a 10 pt base that is at most 12 trial fonts. If even
                 // the last size is too wide, the loop ends with tam at 4 and longer lines are cut

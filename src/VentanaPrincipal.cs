@@ -349,7 +349,7 @@ namespace Ascii.VisorTXT
 
         void Recargar()
         {
-            if (rutaArchivo != null) { string r = rutaArchivo; Abrir(r); }
+            if (rutaArchivo != null) Abrir(rutaArchivo);
         }
 
         void DialogoAbrir()
