@@ -266,12 +266,10 @@ Códigos de salida: 0 OK, 1 parámetros, 2 archivo no encontrado, 3 impresión."
                 else if ((b & 0xF8) == 0xF0) extra = 3;
                 else return false;
                 // A lead byte whose continuation would pass n rejects the sample, so a sequence
-                // cut by the 4 MiB window counts as invalid; the break below is then unreachable
-                // for that reason.
+                // cut by the 4 MiB window counts as invalid.
                 if (i + extra >= n) return false;
                 for (int k = 1; k <= extra; k++)
                 {
-                    if (i + k >= n) break; // sequence partially cut
                     if ((d[i + k] & 0xC0) != 0x80) return false;
                 }
                 i += extra + 1;
